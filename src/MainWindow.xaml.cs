@@ -43,7 +43,7 @@ namespace 汉化补丁安装程序
     /// </summary>
     public partial class MainWindow : Window
     {
-        private static MpkPatcher mpk文件;
+        private static WpkPatcher mpk文件;
 
         public string wpk文件 = "";  //wpk补丁总包
         public string 更新文件 = "";
@@ -107,17 +107,17 @@ namespace 汉化补丁安装程序
                 
             }
 
-            mpk文件 = new MpkPatcher();
-            mpk文件.载入WPK(wpk文件);
-            m_logo.Source = ImageHelper.ByteArrayToBitmapImage(mpk文件.取LOGO());
-            m_icon.Source = ImageHelper.ByteArrayToBitmapImage(mpk文件.取图标());
-            m_name.Content = mpk文件.取补丁名();
-            m_ver.Content = (mpk文件.取版本());
-            m_Gbox.Header = mpk文件.取游戏名();
-            m_tip_text.Text = mpk文件.取说明().Replace("\\n", Environment.NewLine);
+            mpk文件 = new WpkPatcher();
+            mpk文件.LoadPatch(wpk文件);
+            m_logo.Source = ImageHelper.ByteArrayToBitmapImage(mpk文件.Getlogo());
+            m_icon.Source = ImageHelper.ByteArrayToBitmapImage(mpk文件.Geticon());
+            m_name.Content = mpk文件.补丁名;
+            m_ver.Content = (mpk文件.版本);
+            m_Gbox.Header = mpk文件.游戏;
+            m_tip_text.Text = mpk文件.说明.Replace("\\n", Environment.NewLine);
 
-            存档位置 = mpk文件.取存档位置();
-            帖子 = mpk文件.取帖子();
+            存档位置 = mpk文件.存档位置;
+            帖子 = mpk文件.帖子;
         }
 
         private void MainWindow_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -240,10 +240,10 @@ namespace 汉化补丁安装程序
         /// </summary>
         private void m_updata_Click(object sender, RoutedEventArgs e)
         {
-            MpkPatcher a = new MpkPatcher();
-            a.载入WPK(更新文件);
+            WpkPatcher a = new WpkPatcher();
+            a.LoadPatch(更新文件);
 
-            if (System.Windows.MessageBox.Show(a.取游戏名() + "\n" + a.取补丁名() + "\n" + a.取版本(), "是否继续安装？", MessageBoxButton.YesNo) == MessageBoxResult.No)
+            if (System.Windows.MessageBox.Show(a.游戏 + "\n" + a.补丁名 + "\n" + a.版本, "是否继续安装？", MessageBoxButton.YesNo) == MessageBoxResult.No)
             {
                 return;
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.IO.Compression;
+using System.Text;
 
 namespace 汉化补丁安装程序
 {
@@ -54,6 +55,9 @@ namespace 汉化补丁安装程序
             补丁名 = reader1.ReadLine();
             版本 = reader1.ReadLine();
             游戏 = reader1.ReadLine();
+            说明 = reader1.ReadLine();
+            存档位置 = reader1.ReadLine();
+            帖子 = reader1.ReadLine();
 
             reader1.Close(); read1.Close();
 
@@ -156,9 +160,12 @@ namespace 汉化补丁安装程序
             writer.Write(版本);
             writer.Write(游戏);
             writer.Write(补丁名);
+            writer.Write(说明);
+            writer.Write(存档位置);
+            writer.Write(帖子);
 
             //data
-            write.Seek(256, SeekOrigin.Begin);
+            write.Seek(512, SeekOrigin.Begin);
 
             byte[] bytes;
             int i4;
@@ -173,7 +180,7 @@ namespace 汉化补丁安装程序
             writer.Write(到字节(0));
 
             int i2 = (int)write.Position; //文件表位置
-            write.Seek(256, SeekOrigin.Begin);
+            write.Seek(512, SeekOrigin.Begin);
             writer.Write(到字节(i2));
             write.Seek(i2, SeekOrigin.Begin);
 
@@ -215,7 +222,7 @@ namespace 汉化补丁安装程序
 
                     byte[] buff;
                     int size;
-                    buff = 读入文件(补丁文件[ii].替换MPK文件名);
+                    buff = Compress(读入文件(补丁文件[ii].替换MPK文件名));
                     size = buff.Length;
 
                     write.Seek(i3, SeekOrigin.Begin);
@@ -234,7 +241,7 @@ namespace 汉化补丁安装程序
 
                         byte[] buff;
                         int size;
-                        buff = 读入文件(补丁文件[ii].子文件[j].导入文件名);
+                        buff = Compress(读入文件(补丁文件[ii].子文件[j].导入文件名));
                         size = buff.Length;
 
                         write.Seek(i3, SeekOrigin.Begin);
@@ -435,6 +442,88 @@ namespace 汉化补丁安装程序
         public int 取类型(int mpk序号)
         {
             return 补丁文件[mpk序号].类型;
+        }
+
+        public
+        void MPK替换_自wpk(string mpk目录, int mpk序号)
+        {
+            for (int i = mpk序号; i < 补丁数; i++)
+            {
+                string mpk文件名 = mpk目录 + @"\" + 补丁文件[i].目标文件名;
+                string 备份文件名 = mpk目录 + @"\" + Path.GetFileNameWithoutExtension(补丁文件[i].目标文件名) + "_bak.mpk";
+                string 临时文件名 = mpk文件名 + ".tmp";
+
+                if (补丁文件[i].类型 == 1)
+                {
+                    写到文件(临时文件名, GetFile(i));
+                }
+                else if (补丁文件[i].类型 == 0)
+                {
+                    FileStream read = new FileStream(mpk文件名, FileMode.Open);
+                    BinaryReader reader = new BinaryReader(read);
+                    FileStream write = new FileStream(临时文件名, FileMode.Create);
+                    BinaryWriter writer = new BinaryWriter(write);
+
+                    //文件头
+                    byte[] 文件头 = reader.ReadBytes(0x40);
+                    writer.Write(文件头);
+                    long 文件数 = BitConverter.ToInt64(文件头, 8);
+                    long 数据偏移 = 0x40 + 文件数 * 0x100;
+
+                    //文件表与数据
+                    for (long ii = 0; ii < 文件数; ii++)
+                    {
+                        read.Seek(0x40 + ii * 0x100, SeekOrigin.Begin);
+                        int 压缩 = reader.ReadInt32();
+                        int id = reader.ReadInt32();
+                        long 偏移 = reader.ReadInt64();
+                        long 大小 = reader.ReadInt64();
+                        long 原大小 = reader.ReadInt64();
+                        byte[] 名称 = reader.ReadBytes(0xE0);
+
+                        byte[] buff;
+                        int j = 是否存在(i, Encoding.UTF8.GetString(名称).Split('\0')[0]);
+                        if (j >= 0)
+                        {
+                            buff = GetFile(i, j);
+                            压缩 = 0;
+                            大小 = buff.Length;
+                            原大小 = buff.Length;
+                        }
+                        else
+                        {
+                            read.Seek(偏移, SeekOrigin.Begin);
+                            buff = reader.ReadBytes((int)大小);
+                        }
+
+                        write.Seek(0x40 + ii * 0x100, SeekOrigin.Begin);
+                        writer.Write(压缩);
+                        writer.Write(id);
+                        writer.Write(数据偏移);
+                        writer.Write(大小);
+                        writer.Write(原大小);
+                        writer.Write(名称);
+
+                        write.Seek(数据偏移, SeekOrigin.Begin);
+                        writer.Write(buff);
+                        数据偏移 = 数据偏移 + 大小;
+                    }
+
+                    writer.Close(); write.Close();
+                    reader.Close(); read.Close();
+                }
+
+                //备份原文件
+                if (!File.Exists(备份文件名))
+                {
+                    File.Move(mpk文件名, 备份文件名);
+                }
+                else
+                {
+                    File.Delete(mpk文件名);
+                }
+                File.Move(临时文件名, mpk文件名);
+            }
         }
 
         private

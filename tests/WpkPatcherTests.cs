@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Text;
 using Xunit;
@@ -119,6 +120,37 @@ namespace 汉化补丁安装程序
             Assert.Equal(new[] { "0 100 11 11 a.txt=补丁a.txt", "0 101 11 11 b.txt=更新b.txt", "1 102 8 16 c.txt=旧c.txt" },
                 读MPK(Path.Combine(USRDIR, "script.mpk")));
             Assert.Equal(原script, File.ReadAllBytes(Path.Combine(USRDIR, "script_bak.mpk")));
+        }
+
+        [Fact]
+        public void 打包的补丁包载入后内容一致()
+        {
+            WpkPatcher 补丁 = new WpkPatcher();
+            Assert.Equal(0, 补丁.LoadPatch(打包("补丁", true, "a.txt", "b.txt")));
+
+            Assert.Equal(new[] { "补丁", "v1.0", "游戏", @"说明\n第二行", @"\My Games\Game", "https://example.com/post" },
+                new[] { 补丁.补丁名, 补丁.版本, 补丁.游戏, 补丁.说明, 补丁.存档位置, 补丁.帖子 });
+            Assert.Equal(new byte[] { 1, 2, 3 }, 补丁.Geticon());
+            Assert.Equal(new byte[] { 4, 5 }, 补丁.Getlogo());
+            List<string> mpk = 补丁.GetMpklist().ToList();
+            Assert.Equal(new[] { "script.mpk", "system.mpk" }, mpk.OrderBy(x => x));
+            string[] 文件 = 补丁.GetFilelist("script.mpk");
+            Assert.Equal(new[] { "a.txt", "b.txt" }, 文件.OrderBy(x => x));
+            for (int j = 0; j < 文件.Length; j++)
+            {
+                Assert.Equal("补丁" + 文件[j], Encoding.UTF8.GetString(补丁.GetFile(mpk.IndexOf("script.mpk"), j)));
+            }
+            Assert.Equal(File.ReadAllBytes(Path.Combine(根目录, "补丁", "system.mpk")), 补丁.GetFile(mpk.IndexOf("system.mpk")));
+            补丁.Closewpk();
+        }
+
+        [Fact]
+        public void 缺少config的目录不打包()
+        {
+            string 文件目录 = Path.Combine(根目录, "空");
+            Directory.CreateDirectory(文件目录);
+            Assert.Equal(1, new WpkPatcher().CreatePatch(文件目录));
+            Assert.False(File.Exists(文件目录 + ".wpk"));
         }
 
         [Fact]

@@ -159,11 +159,13 @@ namespace 汉化补丁安装程序
 
                 if (System.Windows.MessageBox.Show(m_tip_text.Text, "是否接受？", MessageBoxButton.YesNo) == MessageBoxResult.No)
                 {
+                    m_L.Visibility = System.Windows.Visibility.Hidden;
                     return;
                 }
                 if (!System.IO.File.Exists(程序目录 +@"data.wpk"))
                 {
                     System.Windows.MessageBox.Show("补丁数据文件''data.wpk''未找到！", "文件缺失");
+                    m_L.Visibility = System.Windows.Visibility.Hidden;
                     return;
                 }
                 if (!System.IO.File.Exists(mpk目录 + @"\script.mpk") ||
@@ -171,6 +173,7 @@ namespace 汉化补丁安装程序
                     !System.IO.File.Exists(程序目录 + @"Game.exe"))
                 {
                     System.Windows.MessageBox.Show("游戏文件未找到！请将此程序放至游戏目录并确认游戏文件是否完整", "游戏未找到");
+                    m_L.Visibility = System.Windows.Visibility.Hidden;
                     return;
                 }
             }
@@ -179,6 +182,7 @@ namespace 汉化补丁安装程序
                     System.IO.File.Exists(mpk目录 + @"\system_bak.mpk"))
             {
                 System.Windows.MessageBox.Show("检测到已经安装过补丁，如果要再此安装请先‘卸载’补丁", "检测到已安装");
+                m_L.Visibility = System.Windows.Visibility.Hidden;
                 return;
             }
 
@@ -189,6 +193,7 @@ namespace 汉化补丁安装程序
             if (freeSpace < Minspace)
             {
                 System.Windows.MessageBox.Show("检测到所在磁盘剩余空间小于2GB\n安装过程中大约需要2GB以内的临时空间\n请清理空间后重试", "磁盘空间不足");
+                m_L.Visibility = System.Windows.Visibility.Hidden;
                 return;
             }
 

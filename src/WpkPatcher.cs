@@ -48,7 +48,7 @@ namespace 汉化补丁安装程序
                 return 1;
             }
             FileStream read1;
-            read1 = new FileStream(文件目录 + @"\config.txt", FileMode.Open);
+            read1 = new FileStream(文件目录 + @"\config.txt", FileMode.Open, FileAccess.Read);
             StreamReader reader1 = new StreamReader(read1);
 
             string wpk路径 = Path.GetDirectoryName(文件目录) + @"\" + Path.GetFileNameWithoutExtension(文件目录) + ".wpk";
@@ -92,7 +92,7 @@ namespace 汉化补丁安装程序
             {
                 string a = Path.GetFileName(f[i]);
                 if (Path.GetExtension(a).ToLower() == ".mpk") { 补丁数++; }
-                else if (Path.GetExtension(a) == "")
+                else if (Path.GetExtension(a) == "" && Directory.Exists(f[i]))
                 {
                     补丁数++;
                 }
@@ -115,7 +115,7 @@ namespace 汉化补丁安装程序
                         j++;
                         continue;
                     }
-                    else if (Path.GetExtension(a) == "")
+                    else if (Path.GetExtension(a) == "" && Directory.Exists(f[i]))
                     {
                         补丁文件[j].类型 = 0;
                         补丁文件[j].目标文件名 = a + ".mpk";
@@ -165,7 +165,8 @@ namespace 汉化补丁安装程序
             writer.Write(帖子);
 
             //data
-            write.Seek(512, SeekOrigin.Begin);
+            int 数据位置 = Math.Max(512, (int)write.Position);
+            write.Seek(数据位置, SeekOrigin.Begin);
 
             byte[] bytes;
             int i4;
@@ -180,7 +181,7 @@ namespace 汉化补丁安装程序
             writer.Write(到字节(0));
 
             int i2 = (int)write.Position; //文件表位置
-            write.Seek(512, SeekOrigin.Begin);
+            write.Seek(数据位置, SeekOrigin.Begin);
             writer.Write(到字节(i2));
             write.Seek(i2, SeekOrigin.Begin);
 
@@ -280,7 +281,7 @@ namespace 汉化补丁安装程序
 
         int LoadPatch(string wpk文件名)
         {
-            wpk文件 = new FileStream(wpk文件名, FileMode.Open);
+            wpk文件 = new FileStream(wpk文件名, FileMode.Open, FileAccess.Read);
             wpk读取 = new BinaryReader(wpk文件);
 
             if (wpk读取.ReadString() != "WPK")
@@ -298,7 +299,7 @@ namespace 汉化补丁安装程序
             帖子 = wpk读取.ReadString();
 
             //data
-            wpk文件.Seek(512, SeekOrigin.Begin);
+            wpk文件.Seek(Math.Max(512, wpk文件.Position), SeekOrigin.Begin);
 
             int x1 = wpk读取.ReadInt32();
 
@@ -539,7 +540,7 @@ namespace 汉化补丁安装程序
         private
         static byte[] 读入文件(string 文件名)
         {
-            FileStream read = new FileStream(文件名, FileMode.Open);
+            FileStream read = new FileStream(文件名, FileMode.Open, FileAccess.Read);
             byte[] readBytes = new byte[(int)read.Length];
             read.Read(readBytes, 0, (int)read.Length);
             read.Close();

@@ -10,6 +10,8 @@ namespace 汉化补丁安装程序
     {
         private readonly string 根目录 = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private string USRDIR => Path.Combine(根目录, "USRDIR");
+        // 长说明使文件头超过 512 字节
+        private static readonly string 说明 = @"说明\n第二行" + new string('长', 200);
 
         public void Dispose() => Directory.Delete(根目录, true);
 
@@ -61,7 +63,7 @@ namespace 汉化补丁安装程序
         {
             string 文件目录 = Path.Combine(根目录, 补丁);
             Directory.CreateDirectory(Path.Combine(文件目录, "script"));
-            File.WriteAllLines(Path.Combine(文件目录, "config.txt"), new[] { 补丁, "v1.0", "游戏", @"说明\n第二行", @"\My Games\Game", "https://example.com/post" });
+            File.WriteAllLines(Path.Combine(文件目录, "config.txt"), new[] { 补丁, "v1.0", "游戏", 说明, @"\My Games\Game", "https://example.com/post" });
             File.WriteAllBytes(Path.Combine(文件目录, "icon.png"), new byte[] { 1, 2, 3 });
             File.WriteAllBytes(Path.Combine(文件目录, "logo.png"), new byte[] { 4, 5 });
             foreach (string 名 in script文件)
@@ -128,7 +130,7 @@ namespace 汉化补丁安装程序
             WpkPatcher 补丁 = new WpkPatcher();
             Assert.Equal(0, 补丁.LoadPatch(打包("补丁", true, "a.txt", "b.txt")));
 
-            Assert.Equal(new[] { "补丁", "v1.0", "游戏", @"说明\n第二行", @"\My Games\Game", "https://example.com/post" },
+            Assert.Equal(new[] { "补丁", "v1.0", "游戏", 说明, @"\My Games\Game", "https://example.com/post" },
                 new[] { 补丁.补丁名, 补丁.版本, 补丁.游戏, 补丁.说明, 补丁.存档位置, 补丁.帖子 });
             Assert.Equal(new byte[] { 1, 2, 3 }, 补丁.Geticon());
             Assert.Equal(new byte[] { 4, 5 }, 补丁.Getlogo());

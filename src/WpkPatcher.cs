@@ -36,9 +36,7 @@ namespace 汉化补丁安装程序
             public int seek;
         }
 
-        public
-
-        int CreatePatch(string 文件目录)
+        public int CreatePatch(string 文件目录)
         {
             Console.WriteLine("----------------------------------------------------");
             Console.WriteLine("配置文件：" + 文件目录 + @"\config.txt");
@@ -155,8 +153,7 @@ namespace 汉化补丁安装程序
             writer = new BinaryWriter(write);
 
             writer.Write("WPK");
-            writer.Write(
-            到字节(补丁数));
+            writer.Write(到字节(补丁数));
             writer.Write(版本);
             writer.Write(游戏);
             writer.Write(补丁名);
@@ -272,14 +269,11 @@ namespace 汉化补丁安装程序
         private int LOGO偏移, LOGO长度;
         private int 补丁数;
 
-        private wpk_file_t[]
-        补丁文件;
+        private wpk_file_t[] 补丁文件;
 
         private int 总子文件数;
 
-        public
-
-        int LoadPatch(string wpk文件名)
+        public int LoadPatch(string wpk文件名)
         {
             wpk文件 = new FileStream(wpk文件名, FileMode.Open, FileAccess.Read);
             wpk读取 = new BinaryReader(wpk文件);
@@ -407,7 +401,7 @@ namespace 汉化补丁安装程序
             return list;
         }
 
-        public byte[] GetFile( int mpk序号, int File序号 = 0)
+        public byte[] GetFile(int mpk序号, int File序号 = 0)
         {
             if (补丁文件[mpk序号].类型 == 1)
             {
@@ -445,8 +439,7 @@ namespace 汉化补丁安装程序
             return 补丁文件[mpk序号].类型;
         }
 
-        public
-        void MPK替换_自wpk(string mpk目录, int mpk序号)
+        public void MPK替换_自wpk(string mpk目录, int mpk序号)
         {
             for (int i = mpk序号; i < 补丁数; i++)
             {
@@ -527,8 +520,7 @@ namespace 汉化补丁安装程序
             }
         }
 
-        private
-        static byte[] 到字节(int m)
+        private static byte[] 到字节(int m)
         {
             byte[] T = new byte[4];
             T[0] = (byte)(m & 0xff);
@@ -537,8 +529,7 @@ namespace 汉化补丁安装程序
             T[3] = (byte)((m >> 24) & 0xff);
             return T;
         }
-        private
-        static byte[] 读入文件(string 文件名)
+        private static byte[] 读入文件(string 文件名)
         {
             FileStream read = new FileStream(文件名, FileMode.Open, FileAccess.Read);
             byte[] readBytes = new byte[(int)read.Length];
@@ -547,16 +538,14 @@ namespace 汉化补丁安装程序
             return readBytes;
         }
 
-        public
-        void 写到文件(string 文件名, byte[] buff)
+        public void 写到文件(string 文件名, byte[] buff)
         {
             FileStream write = new FileStream(文件名, FileMode.Create);
             write.Write(buff, 0, buff.Length);
             write.Close();
         }
 
-        public static byte[]
-        Compress(byte[] inputBytes)
+        public static byte[] Compress(byte[] inputBytes)
         {
             using (MemoryStream outStream = new MemoryStream())
             {
@@ -570,8 +559,7 @@ namespace 汉化补丁安装程序
             }
         }
 
-        public static byte[]
-        Decompress(byte[] inputBytes)
+        public static byte[] Decompress(byte[] inputBytes)
         {
             using (MemoryStream inputStream = new MemoryStream(inputBytes))
             {

@@ -166,21 +166,20 @@ namespace 汉化补丁安装程序
             write.Seek(数据位置, SeekOrigin.Begin);
 
             byte[] bytes;
-            int i4;
             writer.Write(到字节(0));
-            bytes = 读入文件(p_icon); i4 = bytes.Length;
-            writer.Write(到字节(i4));
+            bytes = 读入文件(p_icon);
+            writer.Write(到字节(bytes.Length));
             writer.Write(bytes);
             writer.Write(到字节(0));
-            bytes = 读入文件(p_logo); i4 = bytes.Length;
-            writer.Write(到字节(i4));
+            bytes = 读入文件(p_logo);
+            writer.Write(到字节(bytes.Length));
             writer.Write(bytes);
             writer.Write(到字节(0));
 
-            int i2 = (int)write.Position; //文件表位置
+            int 文件表位置 = (int)write.Position;
             write.Seek(数据位置, SeekOrigin.Begin);
-            writer.Write(到字节(i2));
-            write.Seek(i2, SeekOrigin.Begin);
+            writer.Write(到字节(文件表位置));
+            write.Seek(文件表位置, SeekOrigin.Begin);
 
             //文件表
             for (i = 0; i < 补丁数; i++)
@@ -210,24 +209,24 @@ namespace 汉化补丁安装程序
                 }
             }
 
-            int i3 = (int)write.Position;//当前位置
+            int 当前位置 = (int)write.Position;
             for (int ii = 0; ii < 补丁数; ii++)
             {
                 if (补丁文件[ii].类型 == 1)
                 {
                     write.Seek(补丁文件[ii].seek, SeekOrigin.Begin);
-                    writer.Write(到字节(i3));
+                    writer.Write(到字节(当前位置));
 
                     byte[] buff;
                     int size;
                     buff = Compress(读入文件(补丁文件[ii].替换MPK文件名));
                     size = buff.Length;
 
-                    write.Seek(i3, SeekOrigin.Begin);
+                    write.Seek(当前位置, SeekOrigin.Begin);
                     writer.Write(到字节(0));
                     writer.Write(到字节(size));
                     writer.Write(buff);
-                    i3 = i3 + 8 + size;
+                    当前位置 = 当前位置 + 8 + size;
                     Console.WriteLine("添加替换文件：" + 补丁文件[ii].替换MPK文件名);
                 }
                 else if (补丁文件[ii].类型 == 0)
@@ -235,18 +234,18 @@ namespace 汉化补丁安装程序
                     for (j = 0; j < 补丁文件[ii].子文件数; j++)
                     {
                         write.Seek(补丁文件[ii].子文件[j].seek, SeekOrigin.Begin);
-                        writer.Write(到字节(i3));
+                        writer.Write(到字节(当前位置));
 
                         byte[] buff;
                         int size;
                         buff = Compress(读入文件(补丁文件[ii].子文件[j].导入文件名));
                         size = buff.Length;
 
-                        write.Seek(i3, SeekOrigin.Begin);
+                        write.Seek(当前位置, SeekOrigin.Begin);
                         writer.Write(到字节(0));
                         writer.Write(到字节(size));
                         writer.Write(buff);
-                        i3 = i3 + 8 + size;
+                        当前位置 = 当前位置 + 8 + size;
                         Console.WriteLine("添加导入文件：" + 补丁文件[ii].子文件[j].导入文件名);
                     }
                 }
@@ -295,7 +294,7 @@ namespace 汉化补丁安装程序
             //data
             wpk文件.Seek(Math.Max(512, wpk文件.Position), SeekOrigin.Begin);
 
-            int x1 = wpk读取.ReadInt32();
+            int 文件表位置 = wpk读取.ReadInt32();
 
 
             图标长度 = wpk读取.ReadInt32();
@@ -306,7 +305,7 @@ namespace 汉化补丁安装程序
             LOGO偏移 = (int)wpk文件.Position;
 
             //文件表
-            wpk文件.Seek(x1, SeekOrigin.Begin);
+            wpk文件.Seek(文件表位置, SeekOrigin.Begin);
 
             补丁文件 = new wpk_file_t[补丁数];
             for (int i = 0; i < 补丁数; i++)
@@ -383,14 +382,12 @@ namespace 汉化补丁安装程序
 
             if (i == -1)
             {
-                string[] list1 = new string[0];
-                return list1;
+                return new string[0];
             }
 
             if (补丁文件[i].类型 == 1)
             {
-                string[] list1 = new string[0];
-                return list1;
+                return new string[0];
             }
 
             string[] list = new string[补丁文件[i].子文件数];
@@ -412,9 +409,8 @@ namespace 汉化补丁安装程序
                 wpk文件.Seek(补丁文件[mpk序号].子文件[File序号].偏移, SeekOrigin.Begin);
             }
             wpk读取.ReadInt32();
-            int x1 = wpk读取.ReadInt32();
-            byte[] readBytes = Decompress(wpk读取.ReadBytes(x1));
-            return readBytes;
+            int 大小 = wpk读取.ReadInt32();
+            return Decompress(wpk读取.ReadBytes(大小));
         }
 
         public int 是否存在(int mpk序号, string name)

@@ -43,7 +43,7 @@ namespace 汉化补丁安装程序
     /// </summary>
     public partial class MainWindow : Window
     {
-        private static WpkPatcher mpk文件;
+        private static WpkPatcher 补丁包;
 
         public string wpk文件 = "";  //wpk补丁总包
         public string 更新文件 = "";
@@ -107,17 +107,17 @@ namespace 汉化补丁安装程序
                 
             }
 
-            mpk文件 = new WpkPatcher();
-            mpk文件.LoadPatch(wpk文件);
-            m_logo.Source = ImageHelper.ByteArrayToBitmapImage(mpk文件.Getlogo());
-            m_icon.Source = ImageHelper.ByteArrayToBitmapImage(mpk文件.Geticon());
-            m_name.Content = mpk文件.补丁名;
-            m_ver.Content = (mpk文件.版本);
-            m_Gbox.Header = mpk文件.游戏;
-            m_tip_text.Text = mpk文件.说明.Replace("\\n", Environment.NewLine);
+            补丁包 = new WpkPatcher();
+            补丁包.LoadPatch(wpk文件);
+            m_logo.Source = ImageHelper.ByteArrayToBitmapImage(补丁包.Getlogo());
+            m_icon.Source = ImageHelper.ByteArrayToBitmapImage(补丁包.Geticon());
+            m_name.Content = 补丁包.补丁名;
+            m_ver.Content = 补丁包.版本;
+            m_Gbox.Header = 补丁包.游戏;
+            m_tip_text.Text = 补丁包.说明.Replace("\\n", Environment.NewLine);
 
-            存档位置 = mpk文件.存档位置;
-            帖子 = mpk文件.帖子;
+            存档位置 = 补丁包.存档位置;
+            帖子 = 补丁包.帖子;
         }
 
         private void MainWindow_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -197,10 +197,10 @@ namespace 汉化补丁安装程序
                 return;
             }
 
-            Thread t1 = new Thread(new ThreadStart(安装中)); //创建一个线程
-            t1.IsBackground = true;
+            Thread 安装线程 = new Thread(new ThreadStart(安装中)); //创建一个线程
+            安装线程.IsBackground = true;
             //启动线程
-            t1.Start();
+            安装线程.Start();
 
             //禁用按钮
             m_安装.Content = "安装中...";
@@ -211,7 +211,7 @@ namespace 汉化补丁安装程序
 
         public void 安装中()
         {
-            mpk文件.MPK替换_自wpk(mpk目录, 0);
+            补丁包.MPK替换_自wpk(mpk目录, 0);
 
             Dispatcher.Invoke(new System.Action(() =>
             {
@@ -245,15 +245,15 @@ namespace 汉化补丁安装程序
         /// </summary>
         private void m_updata_Click(object sender, RoutedEventArgs e)
         {
-            WpkPatcher a = new WpkPatcher();
-            a.LoadPatch(更新文件);
+            WpkPatcher 更新补丁 = new WpkPatcher();
+            更新补丁.LoadPatch(更新文件);
 
-            if (System.Windows.MessageBox.Show(a.游戏 + "\n" + a.补丁名 + "\n" + a.版本, "是否继续安装？", MessageBoxButton.YesNo) == MessageBoxResult.No)
+            if (System.Windows.MessageBox.Show(更新补丁.游戏 + "\n" + 更新补丁.补丁名 + "\n" + 更新补丁.版本, "是否继续安装？", MessageBoxButton.YesNo) == MessageBoxResult.No)
             {
                 return;
             }
 
-            a.MPK替换_自wpk(mpk目录, 0);
+            更新补丁.MPK替换_自wpk(mpk目录, 0);
             System.Windows.MessageBox.Show("更新补丁安装完成！", "提示");
         }
 
